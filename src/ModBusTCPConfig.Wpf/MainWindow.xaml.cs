@@ -179,7 +179,7 @@ namespace ModBusTCPConfig
         {
             try
             {
-                String ip = "192.168.1.100";
+                String ip = Environment.GetEnvironmentVariable("ADAPTER_IP") ?? "192.168.1.100";
                 int port = 9990;
                 IPEndPoint endpoint1 = new IPEndPoint(IPAddress.Parse(ip), port);
                 Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { SendTimeout = 5000, ReceiveTimeout = 5000 };
