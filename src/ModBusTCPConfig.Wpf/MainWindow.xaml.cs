@@ -141,11 +141,11 @@ namespace ModBusTCPConfig
                 GateWayByte[i + 3] = Convert.ToByte(GateWaySplit[i]);
             }
             byte[] ParaByteArray = new byte[5+IPByte.Length + SubMaskByte.Length + GateWayByte.Length];
-            ParaByteArray[0] = Convert.ToByte(0);
-            ParaByteArray[1] = Convert.ToByte(23);
-            ParaByteArray[2] = Convert.ToByte(0);
-            ParaByteArray[3] = Convert.ToByte(21);
-            ParaByteArray[4] = Convert.ToByte(0);
+            ParaByteArray[0] = 0;
+            ParaByteArray[1] = 23;
+            ParaByteArray[2] = 0;
+            ParaByteArray[3] = 21;
+            ParaByteArray[4] = 0;
             for (int i = 0; i < IPByte.Length; i++)
             {
                 ParaByteArray[i+5] = IPByte[i];
