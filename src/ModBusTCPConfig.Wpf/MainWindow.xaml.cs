@@ -59,11 +59,11 @@ namespace ModBusTCPConfig
 		 * @param 
 		 * @return 
 		 */
-        private bool IPPass(String maskstr)
+        private bool IPPass(String ipstr)
         {
-            if (maskstr == null) return (false);
-            if (maskstr.Length > 15 || maskstr.Length < 7) return (false);
-            String[] strs = maskstr.Split('.');
+            if (ipstr == null) return (false);
+            if (ipstr.Length > 15 || ipstr.Length < 7) return (false);
+            String[] strs = ipstr.Split('.');
             if (strs.Length != 4) return (false);
             for (int i = 0; i < strs.Length; i++)
             {
@@ -79,11 +79,11 @@ namespace ModBusTCPConfig
 		 * @param 
 		 * @return 
 		 */
-        private bool GateWayPass(String maskstr)
+        private bool GateWayPass(String gatewaystr)
         {
-            if (maskstr == null) return (false);
-            if (maskstr.Length > 15 || maskstr.Length < 7) return (false);
-            String[] strs = maskstr.Split('.');
+            if (gatewaystr == null) return (false);
+            if (gatewaystr.Length > 15 || gatewaystr.Length < 7) return (false);
+            String[] strs = gatewaystr.Split('.');
             if (strs.Length != 4) return (false);
             for (int i = 0; i < strs.Length; i++)
             {
@@ -181,9 +181,9 @@ namespace ModBusTCPConfig
             {
                 String ip = Environment.GetEnvironmentVariable("ADAPTER_IP") ?? "192.168.1.100";
                 int port = 9990;
-                IPEndPoint endpoint1 = new IPEndPoint(IPAddress.Parse(ip), port);
+                IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse(ip), port);
                 Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { SendTimeout = 5000, ReceiveTimeout = 5000 };
-                socket.Connect(endpoint1);
+                socket.Connect(endpoint);
                 socket.Send(For_Send_Bytes);
                 byte[] bytes = new byte[1024 * 4];
                 socket.Receive(bytes);
